@@ -137,6 +137,7 @@ namespace QRCODE_SENDER
                 mail.AlternateViews.Add(aview);
                 // 在邮件附件中加图片文件
                 var attachment = new Attachment(path);
+                mail.Attachments.Add(attachment);
                 // The image is marked inline so the HTML body can display it instead of listing it
                 // only as a download.
                 attachment.ContentDisposition.Inline = true;
@@ -150,7 +151,6 @@ namespace QRCODE_SENDER
 
                 //此邮件是否为Html格式
                 mail.IsBodyHtml = true;
-                mail.Attachments.Add(attachment);
                 //设置smtp信息
                 using (var MailClient = new System.Net.Mail.SmtpClient(_host, _port))
                 {
@@ -268,8 +268,8 @@ namespace QRCODE_SENDER
                     Width = 600,
                 }
             };
-            var bmp = writer.Write(code);
-            SaveImage(bmp, code);
+            using (var bmp = writer.Write(code))
+                SaveImage(bmp, code);
         }
 
         /// <summary>
@@ -280,11 +280,13 @@ namespace QRCODE_SENDER
         {
             var ici = GetEncoderInfo("image/jpeg"); // 或者使用 image/gif
             var myEncoder = Encoder.Quality;
-            var myEncoderParameters = new EncoderParameters(1);
-            //使用25%的品质质量比例
-            var myEncoderParameter = new EncoderParameter(myEncoder, 25L);
-            myEncoderParameters.Param[0] = myEncoderParameter;
-            myBitmap.Save(GetImagePath(code), ici, myEncoderParameters);
+            using (var myEncoderParameters = new EncoderParameters(1))
+            {
+                //使用25%的品质质量比例
+                var myEncoderParameter = new EncoderParameter(myEncoder, 25L);
+                myEncoderParameters.Param[0] = myEncoderParameter;
+                myBitmap.Save(GetImagePath(code), ici, myEncoderParameters);
+            }
         }
 
         #endregion
