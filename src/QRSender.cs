@@ -51,7 +51,7 @@ namespace QRCODE_SENDER
         {
             try
             {
-                var tObj = pMailManager?.GetIdentity();
+                var identity = pMailManager?.GetIdentity();
                 var email = new MimeMessage();
                 email.From.Add(new MailboxAddress("", _fromEmail));
                 email.To.Add(new MailboxAddress("", pMailManager.GetMailToSend()));
@@ -98,7 +98,7 @@ namespace QRCODE_SENDER
 
                 // On success the caller gets the bare identity; on failure it gets a Tuple of the
                 // exception and the identity, so callers must check the returned type.
-                return tObj;
+                return identity;
             }
             catch (Exception ex)
             {
@@ -118,7 +118,7 @@ namespace QRCODE_SENDER
             var mail = new MailMessage();
             try
             {
-                var tObj = pMailManager?.GetIdentity();
+                var identity = pMailManager?.GetIdentity();
                 //设置邮件内容
                 //设置邮件类型
                 var aview = AlternateView.CreateAlternateViewFromString(pMailManager.GenerateMailContent(), null,
@@ -173,7 +173,7 @@ namespace QRCODE_SENDER
                         MailClient.EnableSsl = true;
                     await MailClient.SendMailAsync(mail);
                 }
-                return tObj;
+                return identity;
             }
             catch (Exception ex)
             {
