@@ -214,9 +214,8 @@ namespace QRCODE_SENDER
                 // The location is passed through UriBuilder and unescaped so the result is a plain
                 // file-system directory.
                 var built = new UriBuilder(Assembly.GetExecutingAssembly().Location);
-                var tStr = Uri.UnescapeDataString(built.Path);
-                var tDir = Path.GetDirectoryName(tStr);
-                return tDir;
+                var assemblyPath = Uri.UnescapeDataString(built.Path);
+                return Path.GetDirectoryName(assemblyPath);
             }
         }
 
