@@ -278,12 +278,10 @@ namespace QRCODE_SENDER
         private static void SaveImage(Bitmap myBitmap, string code)
         {
             var ici = GetEncoderInfo("image/jpeg"); // 或者使用 image/gif
-            var myEncoder = Encoder.Quality;
             using (var myEncoderParameters = new EncoderParameters(1))
             {
                 //使用25%的品质质量比例
-                var myEncoderParameter = new EncoderParameter(myEncoder, 25L);
-                myEncoderParameters.Param[0] = myEncoderParameter;
+                myEncoderParameters.Param[0] = new EncoderParameter(Encoder.Quality, 25L);
                 myBitmap.Save(GetImagePath(code), ici, myEncoderParameters);
             }
         }
